@@ -172,7 +172,7 @@ namespace GarraNor.Service
                 
                 // If we did NOT throw an exception, the connection to port 22 (SSH) WAS successful, but we
                 // can't do anything besides run agentless.
-                d.Method = Device.ConnectionMethod.Unix;
+                d.Method = Device.ConnectionMethod.UNIX;
 
                 // Finish...
                 return UNIXScan(d);

@@ -1,4 +1,3 @@
-using GarraNor.Scanner; 
 using System; 
 using System.Collections.Generic; 
 using System.ServiceModel; 
@@ -21,7 +20,7 @@ namespace GarraNor.WebService
 			switch(DatabaseTypeFromConfig)
 			{
 				case "MSSQL":
-					return DatabaseManager.DatabaseType.MSSQL;
+					return DatabaseManager.DatabaseType.MSSql;
 				default:
 					throw new NotSupportedException("The supplied database type is either not recognized or not supported.");
 			}

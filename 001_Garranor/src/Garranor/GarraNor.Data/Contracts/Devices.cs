@@ -27,8 +27,8 @@ namespace GarraNor.Data.Contracts
 
         public enum ConnectionMethod
         {
-            WMI,
-            SSH
+            Windows,
+            UNIX
         }
 
     }
