@@ -7,7 +7,7 @@ namespace GarraNor.Tests
 {
     /// Runs the SQL Server stand-in (stubs/SqlServer) on a free loopback port, with a new database
     /// made from the shipped schema and the given scripts.
-    public sealed class SqlServerStandIn : IDisposable
+    public class SqlServerStandIn : IDisposable
     {
         public static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
 
