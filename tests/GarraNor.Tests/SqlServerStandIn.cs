@@ -28,7 +28,7 @@ namespace GarraNor.Tests
             ConnectionString = "Server=127.0.0.1," + port + ";Database=GarraNor;User ID=garranor;Password=garranor";
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             _Server.Kill();
         }
