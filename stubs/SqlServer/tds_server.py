@@ -170,8 +170,6 @@ class TdsSession(socketserver.BaseRequestHandler):
                 self.send(self.batch(data[struct.unpack("<I", data[:4])[0]:].decode("utf-16-le")))
             elif kind == 0x0E:
                 self.send(self.transaction_request(data[struct.unpack("<I", data[:4])[0]:]))
-            elif kind == 0x06:
-                self.send(done(0x20))
             else:
                 self.send(error("This SQL Server stand-in does not take TDS messages of type %d." % kind))
 

@@ -1,10 +1,7 @@
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Common;
 using System.Data.SqlClient;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Xml;
 using GarraNor.Data;
 using GarraNor.Data.Contracts;
@@ -28,11 +25,7 @@ namespace GarraNor.Tests
 
         private List<string> Rows(string Sql)
         {
-            List<string> rows = new List<string>();
-            using (DbDataReader reader = Manager.Database.ExecuteReader(Manager.Database.GetSqlStringCommand(Sql)))
-                while (reader.Read())
-                    rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => reader[i].ToString())));
-            return rows;
+            return SqlServerStandIn.Rows(Manager, Sql);
         }
 
         [Fact]
@@ -47,7 +40,7 @@ namespace GarraNor.Tests
             long deviceId = Manager.GetDeviceIdByName("HOST-A");
             Assert.NotEqual(0, deviceId);
             Assert.Equal(deviceId, Manager.GetDeviceIdByIP("127.0.0.12"));
-            Assert.Equal(new[] { "3|7|1" }, Rows("SELECT SiteID, CredentialSet, UpdateTimestamp IS NOT NULL FROM Devices WHERE DeviceID = " + deviceId));
+            Assert.Equal(new[] { "3|7|1" }, Rows("SELECT SiteID, CredentialSet, CASE WHEN UpdateTimestamp IS NULL THEN 0 ELSE 1 END FROM Devices WHERE DeviceID = " + deviceId));
             Assert.Equal(new[] { "127.0.0.12", "127.0.0.2" }, Rows("SELECT IPAddress FROM IPAddresses WHERE DeviceID = " + deviceId + " ORDER BY IPAddress"));
             Assert.Equal(new[] { "Disks|Win32_LogicalDisk|DriveType = 3" }, Rows("SELECT Name, WMITable, WhereClause FROM Collectors WHERE Name = 'Disks'"));
             Assert.Equal(new[] { "DeviceID", "Size" }, Manager.GetAllFieldIdsForCollector(Manager.GetCollectorId("Disks")).Keys);
@@ -61,6 +54,18 @@ namespace GarraNor.Tests
             Manager.AddOrUpdateDevice(device, collector);
 
             Assert.Equal(new[] { "DeviceID|C:", "Size|150" }, Rows(values));
+        }
+
+        [Fact]
+        public void UpdateDeviceTimestampAndCredentialsChangeTheStoredDevice()
+        {
+            long deviceId = Manager.CreateDevice(new Device { Name = "HOST-B", SiteID = 1, IPAddress = new[] { "127.0.0.5" } });
+            Manager.Database.ExecuteNonQuery(Manager.Database.GetSqlStringCommand("UPDATE Devices SET UpdateTimestamp = '2001-01-01 00:00:00' WHERE DeviceID = " + deviceId));
+
+            Manager.UpdateDeviceTimestamp(deviceId);
+            Manager.UpdateDeviceCredentials(deviceId, 9);
+
+            Assert.Equal(new[] { "9|1" }, Rows("SELECT CredentialSet, CASE WHEN UpdateTimestamp > '2020-01-01' THEN 1 ELSE 0 END FROM Devices WHERE DeviceID = " + deviceId));
         }
 
         [Fact]
@@ -78,11 +83,7 @@ namespace GarraNor.Tests
         [Fact]
         public void ServerThatDoesNotAnswerGivesADatabaseException()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            DatabaseManager manager = new DatabaseManager("Server=127.0.0.1," + port + ";User ID=garranor;Password=garranor;Connect Timeout=2", DatabaseManager.DatabaseType.MSSql);
+            DatabaseManager manager = new DatabaseManager("Server=127.0.0.1," + SqlServerStandIn.FreePort() + ";User ID=garranor;Password=garranor;Connect Timeout=2", DatabaseManager.DatabaseType.MSSql);
 
             GarraNorDatabaseException ex = Assert.Throws<GarraNorDatabaseException>(() => manager.GetDeviceIdByName("HOST-A"));
             Assert.IsType<SqlException>(ex.InnerException);

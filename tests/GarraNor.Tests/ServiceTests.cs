@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Xml.Linq;
 using GarraNor.Data;
@@ -28,10 +27,7 @@ namespace GarraNor.Tests
             foreach (string file in new[] { "GarraNor.Service.exe", "GarraNor.Service.exe.config", "GarraNor.Data.dll", "GarraNor.WebService.dll", "System.Management.dll" })
                 File.Copy(Path.Combine(built, file), Path.Combine(dir, file));
 
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Endpoint = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/GarraNor/WebService";
-            listener.Stop();
+            Endpoint = "http://127.0.0.1:" + FreePort() + "/GarraNor/WebService";
 
             string configFile = Path.Combine(dir, "GarraNor.Service.exe.config");
             XDocument config = XDocument.Load(configFile);
@@ -75,11 +71,7 @@ namespace GarraNor.Tests
 
         private string Rows(string Sql)
         {
-            string rows = "";
-            using (var reader = Manager.Database.ExecuteReader(Manager.Database.GetSqlStringCommand(Sql)))
-                while (reader.Read())
-                    rows += string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => reader[i].ToString())) + ";";
-            return rows;
+            return string.Concat(SqlServerStandIn.Rows(Manager, Sql).Select(row => row + ";"));
         }
 
         [Fact]

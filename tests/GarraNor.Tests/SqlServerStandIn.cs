@@ -1,7 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.Data.Common;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
+using GarraNor.Data;
 
 namespace GarraNor.Tests
 {
@@ -31,6 +37,26 @@ namespace GarraNor.Tests
         public virtual void Dispose()
         {
             _Server.Kill();
+        }
+
+        /// The rows that a query reads through the data layer, each as its values joined by |.
+        public static List<string> Rows(DatabaseManager Manager, string Sql)
+        {
+            List<string> rows = new List<string>();
+            using (DbDataReader reader = Manager.Database.ExecuteReader(Manager.Database.GetSqlStringCommand(Sql)))
+                while (reader.Read())
+                    rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => reader[i].ToString())));
+            return rows;
+        }
+
+        /// A loopback port that nothing listens on.
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         private static string FindRoot(string Dir)
