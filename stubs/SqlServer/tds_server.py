@@ -3,8 +3,8 @@
 
 SQL Server cannot be had where GarraNor is built and tested off Windows. This small server listens on a
 loopback port and speaks TDS 7.4 to Mono's own System.Data.SqlClient as SQL Server does: PRELOGIN (no
-encryption), LOGIN7 (any login is accepted), SQL batches and the transaction manager requests that
-BeginTransaction, Commit and Rollback send. Every statement is handed to SQLite; the database is made from
+encryption), LOGIN7 (any login is accepted), SQL batches, commands with parameters (sp_executesql) and
+the transaction manager requests that BeginTransaction, Commit and Rollback send. Every statement is handed to SQLite; the database is made from
 the product's T-SQL schema, with IDENTITY columns and GETDATE() mapped. Point the connection string
 KnowITSQL at it, e.g. Server=127.0.0.1,14330;Database=GarraNor;User ID=garranor;Password=garranor
 
@@ -66,8 +66,8 @@ def envchange(kind, new, old):
     return token(0xE3, bytes([kind]) + new + old)
 
 
-def done(status=0, count=0, command=0):
-    return struct.pack("<BHHQ", 0xFD, status, command, count)
+def done(status=0, count=0, command=0, kind=0xFD):
+    return struct.pack("<BHHQ", kind, status, command, count)
 
 
 def error(message, number=50000):
@@ -97,7 +97,38 @@ def column_type(values):
     return bytes([0xE7, 0xFF, 0xFF]) + COLLATION, write_text, struct.pack("<Q", 0xFFFFFFFFFFFFFFFF)
 
 
-def result_set(description, rows):
+def read_parameter(data, offset):
+    """One parameter value of a remote procedure call, as SqlClient writes it: nvarchar (its PLP form
+    for nvarchar(max)) or an integer; returns the value and the offset after it."""
+    kind = data[offset]
+    if kind == 0x26:  # INTN: its size, then the value's length (0 for NULL) and bytes
+        length = data[offset + 2]
+        value = int.from_bytes(data[offset + 3:offset + 3 + length], "little", signed=True) if length else None
+        return value, offset + 3 + length
+    if kind != 0xE7:
+        raise ValueError("parameters of TDS type 0x%02X are not taken" % kind)
+    max_length = struct.unpack("<H", data[offset + 1:offset + 3])[0]
+    offset += 8  # the type, its maximum length and its collation
+    if max_length != 0xFFFF:
+        length = struct.unpack("<H", data[offset:offset + 2])[0]
+        if length == 0xFFFF:
+            return None, offset + 2
+        return data[offset + 2:offset + 2 + length].decode("utf-16-le"), offset + 2 + length
+    total = struct.unpack("<Q", data[offset:offset + 8])[0]
+    offset += 8
+    if total == 0xFFFFFFFFFFFFFFFF:
+        return None, offset
+    value = b""
+    while True:
+        length = struct.unpack("<I", data[offset:offset + 4])[0]
+        offset += 4
+        if length == 0:
+            return value.decode("utf-16-le"), offset
+        value += data[offset:offset + length]
+        offset += length
+
+
+def result_set(description, rows, kind=0xFD):
     columns = [column_type([row[i] for row in rows]) for i in range(len(description))]
     out = struct.pack("<BH", 0x81, len(columns))
     for (type_info, _, _), column in zip(columns, description):
@@ -106,7 +137,7 @@ def result_set(description, rows):
         out += b"\xD1"
         for (_, write, null), value in zip(columns, row):
             out += null if value is None else write(value)
-    return out + done(0x10, len(rows), 0xC1)
+    return out + done(0x10, len(rows), 0xC1, kind)
 
 
 class TdsSession(socketserver.BaseRequestHandler):
@@ -168,6 +199,8 @@ class TdsSession(socketserver.BaseRequestHandler):
                           + done())
             elif kind == 0x01:
                 self.send(self.batch(data[struct.unpack("<I", data[:4])[0]:].decode("utf-16-le")))
+            elif kind == 0x03:
+                self.send(self.rpc(data[struct.unpack("<I", data[:4])[0]:]))
             elif kind == 0x0E:
                 self.send(self.transaction_request(data[struct.unpack("<I", data[:4])[0]:]))
             else:
@@ -181,14 +214,31 @@ class TdsSession(socketserver.BaseRequestHandler):
             body += value
         return head + b"\xFF" + body
 
-    def batch(self, sql):
+    def batch(self, sql, parameters=(), kind=0xFD):
         try:
-            cursor = self.db.execute(to_sqlite(sql))
+            cursor = self.db.execute(to_sqlite(sql), parameters)
             if cursor.description:
-                return result_set(cursor.description, cursor.fetchall())
-            return done(0x10, cursor.rowcount, 0xC3) if cursor.rowcount >= 0 else done()
+                return result_set(cursor.description, cursor.fetchall(), kind)
+            return done(0x10, cursor.rowcount, 0xC3, kind) if cursor.rowcount >= 0 else done(kind=kind)
         except Exception as ex:
             return error(str(ex))
+
+    def rpc(self, data):
+        """sp_executesql, as SqlClient sends a command with parameters: the statement, the parameters'
+        declarations, then each parameter's value, bound to SQLite by its name (@p0 -> p0)."""
+        if data[:4] != struct.pack("<HH", 0xFFFF, 10):
+            return error("This SQL Server stand-in takes no remote procedure call but sp_executesql.")
+        values, offset = [], 6
+        try:
+            while offset < len(data):
+                name = data[offset + 1:offset + 1 + 2 * data[offset]].decode("utf-16-le")
+                offset += 2 + 2 * data[offset]  # the name, then its status flags
+                value, offset = read_parameter(data, offset)
+                values.append((name, value))
+        except (ValueError, IndexError, struct.error) as ex:
+            return error("Could not read the remote procedure call's parameters: %s" % ex)
+        parameters = {name[1:]: value for name, value in values[2:]}
+        return self.batch(values[0][1], parameters, 0xFF) + struct.pack("<Bi", 0x79, 0) + done(kind=0xFE)
 
     def transaction_request(self, data):
         request = struct.unpack("<H", data[:2])[0]

@@ -57,6 +57,17 @@ namespace GarraNor.Tests
         }
 
         [Fact]
+        public void RowThatCannotBeStoredFailsTheUpdateAndLeavesNoneOfItsValues()
+        {
+            Collector collector = new Collector { Name = "Shares", WMINamespace = "Win32_Share", WhereClause = "", Fields = Fields("ShareName", "Path") };
+            collector.FieldData = new[] { new object[] { "C$", null } };
+
+            Assert.ThrowsAny<System.Exception>(() => Manager.AddOrUpdateDevice(new Device { Name = "HOST-C", SiteID = 1, IPAddress = new[] { "127.0.0.6" } }, collector));
+
+            Assert.Empty(Rows("SELECT Value FROM FieldValues WHERE DeviceID = " + Manager.GetDeviceIdByName("HOST-C")));
+        }
+
+        [Fact]
         public void UpdateDeviceTimestampAndCredentialsChangeTheStoredDevice()
         {
             long deviceId = Manager.CreateDevice(new Device { Name = "HOST-B", SiteID = 1, IPAddress = new[] { "127.0.0.5" } });

@@ -36,6 +36,7 @@ namespace GarraNor.Service
         private int _MaxLogFileSize = 0;
         private int _PingTimeout = 0;
         private StreamWriter StdOutLog = null;
+        private readonly object StdOutLogLock = new object();
         #endregion
 
         #region private properties
@@ -249,13 +250,12 @@ namespace GarraNor.Service
         {
             string date = DateTime.Now.ToString();
 
-            lock(StdOutLog)
+            lock(StdOutLogLock)
             {
                 StdOutLog.WriteLine("[" + date + "] :: " + Message);
                 StdOutLog.Flush();
+                CheckLogSizeAndRollIfNeeded();
             }
-
-            CheckLogSizeAndRollIfNeeded();
         }
 
         private void CheckLogSizeAndRollIfNeeded()
@@ -263,7 +263,7 @@ namespace GarraNor.Service
             FileInfo curLogFileInfo = new FileInfo(LogFileFullPath);
             if (curLogFileInfo.Length > this.MaxLogFileSize)
             {
-                lock (StdOutLog)
+                lock (StdOutLogLock)
                 {
                     // Close the Std log.
                     string date = DateTime.Now.ToString();
@@ -289,7 +289,7 @@ namespace GarraNor.Service
         {
             string date = DateTime.Now.ToString();
 
-            lock(StdOutLog)
+            lock(StdOutLogLock)
             {
                 StdOutLog.WriteLine("[" + date + "] :: " + Ex.Message);
                 StdOutLog.WriteLine(Ex.StackTrace);
@@ -299,7 +299,7 @@ namespace GarraNor.Service
 
         private void CacheCollectorList()
         {
-            _CollectorList = new List<Collector>();
+            List<Collector> collectorList = new List<Collector>();
             
             try
             {
@@ -335,8 +335,9 @@ namespace GarraNor.Service
                     col.WhereClause = whereClause;
                     col.Fields = fields.ToArray();
 
-                    _CollectorList.Add(col);
+                    collectorList.Add(col);
                 }
+                _CollectorList = collectorList;
 
                 CollectorCacheExpireTimer.Stop();
                 CollectorCacheExpireTimer.Interval = CollectorCacheExpireInterval;
@@ -389,6 +390,8 @@ namespace GarraNor.Service
             catch (Exception ex)
             {
                 EventLog.WriteEntry("Could not load credentials XML. Not continuing with agentless scan. Reason: " + ex.Message);
+                this.ElapsedTimer.Stop();
+                this.CollectorCacheExpireTimer.Stop();
                 return;
             }
 
@@ -541,11 +544,11 @@ namespace GarraNor.Service
             // Loop through each byte in the IP range. Att to the end, we will be scanning the range start_ip -> end_ip
             for (int a = start[0]; a <= end[0]; a++)
             {
-                for (int b = start[1]; b <= end[1]; b++)
+                for (int b = (a == start[0] ? start[1] : 0); b <= (a == end[0] ? end[1] : 255); b++)
                 {
-                    for (int c = start[2]; c <= end[2]; c++)
+                    for (int c = (a == start[0] && b == start[1] ? start[2] : 0); c <= (a == end[0] && b == end[1] ? end[2] : 255); c++)
                     {
-                        for (int d = start[3]; d <= end[3]; d++)
+                        for (int d = (a == start[0] && b == start[1] && c == start[2] ? start[3] : 0); d <= (a == end[0] && b == end[1] && c == end[2] ? end[3] : 255); d++)
                         {
                             StringBuilder ip = new StringBuilder();
                             ip.AppendFormat("{0}.{1}.{2}.{3}", a, b, c, d);

@@ -87,7 +87,8 @@ namespace GarraNor.Service
             base.OnBeforeUninstall(savedState);
 
             ServiceController controller = new ServiceController("GarraNorService");
-            controller.Stop();
+            if (controller.Status != ServiceControllerStatus.Stopped)
+                controller.Stop();
         }
 
         protected override void Dispose(bool disposing)

@@ -71,6 +71,12 @@ namespace GarraNor.WebService
 				// Get the ith IPaddress
 				string[] origIPaddr = Device.IPAddress[i].Split(".".ToCharArray(), 4);
 
+				// Only an IPv4 address, of four dotted parts, can lie within a scan range.
+				if (origIPaddr.Length != 4)
+				{
+					continue;
+				}
+
 				// Loop through each entry in the scanranges, check whether the IP address is within the range.
 				foreach (ScanRange range in ScanRanges)
 				{
@@ -80,12 +86,16 @@ namespace GarraNor.WebService
 						string[] minIP = range.StartIP.Split(".".ToCharArray(), 4);
 						string[] maxIP = range.EndIP.Split(".".ToCharArray(), 4);
 
+						// An octet is bound by the range's only while the octets before it equal the range's.
+						bool atMin = true, atMax = true;
 						for (int j = 0; j < 4; j++)
 						{
-							if (int.Parse(origIPaddr[j]) < int.Parse(minIP[j]) || int.Parse(origIPaddr[j]) > int.Parse(maxIP[j]))
+							if ((atMin && int.Parse(origIPaddr[j]) < int.Parse(minIP[j])) || (atMax && int.Parse(origIPaddr[j]) > int.Parse(maxIP[j])))
 							{
 								break;
 							}
+							atMin = atMin && int.Parse(origIPaddr[j]) == int.Parse(minIP[j]);
+							atMax = atMax && int.Parse(origIPaddr[j]) == int.Parse(maxIP[j]);
 
 							if (j == 3)
 							{

@@ -76,13 +76,27 @@ namespace GarraNor.Data
 
         /**
          * Get a command that will run the specified SQL string with arguments.
+         * Each placeholder {n} of the format stands for the parameter @pn, 
+         * which is bound to the n-th argument (a null one as an empty string).
          */
         public DbCommand GetSqlStringCommand( string SqlStringFormat, 
             params object[] Args )
         {
-            return GetSqlStringCommand( 
-                string.Format( SqlStringFormat, Args )
+            string[] Names = new string[Args.Length];
+            for ( int i = 0; i < Args.Length; i++ )
+                Names[i] = "@p" + i;
+
+            DbCommand Cmd = GetSqlStringCommand( 
+                string.Format( SqlStringFormat, Names )
             );
+            for ( int i = 0; i < Args.Length; i++ )
+            {
+                DbParameter Param = Cmd.CreateParameter();
+                Param.ParameterName = Names[i];
+                Param.Value = Args[i] ?? string.Empty;
+                Cmd.Parameters.Add( Param );
+            }
+            return Cmd;
         }
 
 

@@ -18,28 +18,28 @@ namespace GarraNor.Data
         // Database SQL Commands Format.
         const string SQL_UPDATE_TIMESTAMP_DEVICE_BY_ID = "UPDATE Devices SET UpdateTimestamp = GETDATE() WHERE DeviceID = {0}";
         const string SQL_UPDATE_CREDENTIAL_BY_DEVICE_ID = "UPDATE Devices SET CredentialSet = {0} WHERE DeviceID = {1}";
-        const string SQL_INSERT_DEVICE_BY_NAME = "INSERT INTO Devices (Name, SiteID, UpdateTimestamp, CredentialSet) VALUES('{0}', {1}, GETDATE(), {2})";
-        const string SQL_SELECT_DEVICEID_BY_NAME = "SELECT DeviceID FROM Devices WHERE Name = '{0}'";
-        const string SQL_INSERT_IP_BY_DEVICEID = "INSERT INTO IPAddresses (DeviceID, IPAddress) VALUES({0},'{1}')";
+        const string SQL_INSERT_DEVICE_BY_NAME = "INSERT INTO Devices (Name, SiteID, UpdateTimestamp, CredentialSet) VALUES({0}, {1}, GETDATE(), {2})";
+        const string SQL_SELECT_DEVICEID_BY_NAME = "SELECT DeviceID FROM Devices WHERE Name = {0}";
+        const string SQL_INSERT_IP_BY_DEVICEID = "INSERT INTO IPAddresses (DeviceID, IPAddress) VALUES({0},{1})";
 
         const string SQL_DELETE_DEVICE_BY_ID = "DELETE FROM Devices WHERE DeviceID = {0}";
 
-        const string SQL_INSERT_COLLECTOR = "INSERT INTO Collectors (Name, WMITable, WhereClause) VALUES( '{0}', '{1}', '{2}' )";
+        const string SQL_INSERT_COLLECTOR = "INSERT INTO Collectors (Name, WMITable, WhereClause) VALUES( {0}, {1}, {2} )";
         const string SQL_DELETE_COLLECTOR_BY_ID = "DELETE FROM Collectors WHERE CollectorID = {0}";
-        const string SQL_INSERT_COLLECTOR_FIELD = "INSERT INTO CollectorFields ( CollectorID, Name, Type ) VALUES( {0}, '{1}', '{2}' )";
-        const string SQL_DELETE_COLLECTOR_FIELD_BY_ID = "DELETE FROM CollectorFields WHERE FieldID = {0}";
+        const string SQL_INSERT_COLLECTOR_FIELD = "INSERT INTO CollectorFields ( CollectorID, Name, Type ) VALUES( {0}, {1}, {2} )";
+        const string SQL_DELETE_COLLECTOR_FIELDS_BY_COLLECTOR_ID = "DELETE FROM CollectorFields WHERE CollectorID = {0}";
         const string SQL_SELECT_COLLECTOR_FIELD_BY_COLLECTOR_ID = "SELECT FieldID, Name, Type, LinuxCommand FROM CollectorFields WHERE CollectorId = {0}";
 
-        const string SQL_SELECT_FIELD_ID_BY_NAME_AND_COLLECTOR = "SELECT FieldID FROM Fields WHERE Name = '{0}' AND CollectorId = {1}";
+        const string SQL_SELECT_FIELD_ID_BY_NAME_AND_COLLECTOR = "SELECT FieldID FROM Fields WHERE Name = {0} AND CollectorId = {1}";
 
-        const string SQL_SELECT_DEVICEID_BY_IP = "SELECT DeviceID FROM IPAddresses WHERE IPAddress = '{0}'";
+        const string SQL_SELECT_DEVICEID_BY_IP = "SELECT DeviceID FROM IPAddresses WHERE IPAddress = {0}";
 
-        const string SQL_SELECT_COLLECTORID_BY_NAME = "SELECT CollectorID FROM Collectors WHERE Name = '{0}'";
+        const string SQL_SELECT_COLLECTORID_BY_NAME = "SELECT CollectorID FROM Collectors WHERE Name = {0}";
         const string SQL_DELETE_IPADDRESS_BY_DEVICEID = "DELETE FROM IPAddresses WHERE DeviceID = {0}";
 
         const string SQL_CLEAR_FIELDVALUES_FOR_DEVICEID_AND_FIELDID = "DELETE FROM FieldValues WHERE DeviceID = {0} AND FieldID IN ( {1} )";
-        const string SQL_INSERT_FIELDVALUE_ROW = "INSERT INTO FieldValues ( ManagedDeviceID, FieldID, DeviceID, Value ) VALUES( '{0}', {1}, {2}, '{3}' )";
-        const string SQL_CLEAR_FIELDVALUES_FOR_MANAGEDDEVICE_AND_DEVICEID = "DELETE FROM FieldValues WHERE ManagedDeviceID = '{0}' AND DeviceID = {1}";
+        const string SQL_INSERT_FIELDVALUE_ROW = "INSERT INTO FieldValues ( ManagedDeviceID, FieldID, DeviceID, Value ) VALUES( {0}, {1}, {2}, {3} )";
+        const string SQL_CLEAR_FIELDVALUES_FOR_MANAGEDDEVICE_AND_DEVICEID = "DELETE FROM FieldValues WHERE ManagedDeviceID = {0} AND DeviceID = {1}";
         
         const string SQL_SELECT_ALL_COLLECTORS = "SELECT CollectorID, Name, WMITable, WhereClause FROM Collectors";
 
@@ -84,18 +84,10 @@ namespace GarraNor.Data
             }
         }
 
-        // Doubles single quotes so a value can be placed safely inside a quoted SQL string literal.
-        private static string EscapeSqlValue( object Value )
-        {
-            if( Value == null )
-                return null;
-            return Value.ToString().Replace( "'", "''" );
-        }
-        
         public long GetCollectorId( string CollectorName )
         {
             long result = 0;
-                using( DbCommand cmd = Database.GetSqlStringCommand( SQL_SELECT_COLLECTORID_BY_NAME, EscapeSqlValue( CollectorName ) ) ) {
+                using( DbCommand cmd = Database.GetSqlStringCommand( SQL_SELECT_COLLECTORID_BY_NAME, CollectorName ) ) {
                     result = Database.ExecuteScalar<long>( cmd, 0 );
                 }
             return result;
@@ -107,7 +99,7 @@ namespace GarraNor.Data
         public long GetDeviceIdByIP( string IPAddress )
         {
             long result = 0;
-            using( DbCommand cmd = Database.GetSqlStringCommand( SQL_SELECT_DEVICEID_BY_IP, EscapeSqlValue( IPAddress ) ) ) {
+            using( DbCommand cmd = Database.GetSqlStringCommand( SQL_SELECT_DEVICEID_BY_IP, IPAddress ) ) {
                 result = Database.ExecuteScalar<long>( cmd, 0 );
             }
             return result;
@@ -116,7 +108,7 @@ namespace GarraNor.Data
         public long GetDeviceIdByName( string DeviceName )
         {
             long result = 0;
-            using( DbCommand cmd = Database.GetSqlStringCommand( SQL_SELECT_DEVICEID_BY_NAME, EscapeSqlValue( DeviceName ) ) ) {
+            using( DbCommand cmd = Database.GetSqlStringCommand( SQL_SELECT_DEVICEID_BY_NAME, DeviceName ) ) {
                 result = Database.ExecuteScalar<long>( cmd, 0 );
             }
             return result;
@@ -126,7 +118,7 @@ namespace GarraNor.Data
         {
             long result = 0;
             using( DbCommand cmd = Database.GetSqlStringCommand(
-                SQL_SELECT_FIELD_ID_BY_NAME_AND_COLLECTOR, EscapeSqlValue( FieldName ), CollectorId ) ) {
+                SQL_SELECT_FIELD_ID_BY_NAME_AND_COLLECTOR, FieldName, CollectorId ) ) {
                     result = Database.ExecuteScalar<long>( cmd, 0 );
                 }
             return result;
@@ -161,20 +153,20 @@ namespace GarraNor.Data
             if( Database.SupportsTransactions() ) {
                 using( DbTransaction trans = Database.BeginTransaction() ) {
                     using( DbCommand cmd = Database.GetSqlStringCommand( SQL_INSERT_COLLECTOR,
-                        EscapeSqlValue( Collector.Name ), EscapeSqlValue( Collector.WMINamespace ), EscapeSqlValue( Collector.WhereClause ) ) )
+                        Collector.Name, Collector.WMINamespace, Collector.WhereClause ) )
                         TableInsertCount = Database.ExecuteNonQuery( cmd, trans );
                     if( TableInsertCount <= 0 ) {
                         trans.Rollback();
                         throw new GarraNorDatabaseException( "Could not insert new collector." );
                     }
                     using( DbCommand cmd = Database.GetSqlStringCommand( SQL_SELECT_COLLECTORID_BY_NAME,
-                        EscapeSqlValue( Collector.Name ) ) ) {
+                        Collector.Name ) ) {
                         cmd.Transaction = trans;
                         CollectorID = Database.ExecuteScalar<long>( cmd, 0 );
                     }
                     foreach( CollectorField Field in Collector.Fields ) {
                         using( DbCommand cmd = Database.GetSqlStringCommand(
-                            SQL_INSERT_COLLECTOR_FIELD, CollectorID, EscapeSqlValue( Field.FieldName ), EscapeSqlValue( Field.FieldType ) ) ) {
+                            SQL_INSERT_COLLECTOR_FIELD, CollectorID, Field.FieldName, Field.FieldType ) ) {
                                 FieldInsertCount += Database.ExecuteNonQuery( cmd, trans );
                             }
                     }
@@ -186,20 +178,20 @@ namespace GarraNor.Data
                 }
             } else {
                 using( DbCommand cmd = Database.GetSqlStringCommand( SQL_INSERT_COLLECTOR,
-                    EscapeSqlValue( Collector.Name ), EscapeSqlValue( Collector.WMINamespace ), EscapeSqlValue( Collector.WhereClause ) ) )
+                    Collector.Name, Collector.WMINamespace, Collector.WhereClause ) )
                     TableInsertCount = Database.ExecuteNonQuery( cmd );
                 if( TableInsertCount <= 0 )
                     throw new GarraNorDatabaseException( "Could not insert new collector." );
                 using( DbCommand cmd = Database.GetSqlStringCommand( SQL_SELECT_COLLECTORID_BY_NAME,
-                    EscapeSqlValue( Collector.Name ) ) )
+                    Collector.Name ) )
                     CollectorID = Database.ExecuteScalar<long>( cmd, 0 );
                 foreach( CollectorField Field in Collector.Fields ) {
                     using( DbCommand cmd = Database.GetSqlStringCommand(
-                        SQL_INSERT_COLLECTOR_FIELD, CollectorID, EscapeSqlValue( Field.FieldName ), EscapeSqlValue( Field.FieldType ) ) )
+                        SQL_INSERT_COLLECTOR_FIELD, CollectorID, Field.FieldName, Field.FieldType ) )
                         FieldInsertCount += Database.ExecuteNonQuery( cmd );
                 }
                 if( FieldInsertCount != Collector.Fields.Length ) {
-                    using( DbCommand cmd = Database.GetSqlStringCommand( SQL_DELETE_COLLECTOR_FIELD_BY_ID, CollectorID ) )
+                    using( DbCommand cmd = Database.GetSqlStringCommand( SQL_DELETE_COLLECTOR_FIELDS_BY_COLLECTOR_ID, CollectorID ) )
                         Database.ExecuteNonQuery( cmd );
                     using( DbCommand cmd = Database.GetSqlStringCommand( SQL_DELETE_COLLECTOR_BY_ID, CollectorID ) )
                         TableInsertCount = Database.ExecuteNonQuery( cmd );
@@ -228,7 +220,7 @@ namespace GarraNor.Data
                 using( DbTransaction trans = Database.BeginTransaction() ) {
                     // Insert a row into the Devices table using the passed in Device name.
                     using( DbCommand cmd = Database.GetSqlStringCommand( SQL_INSERT_DEVICE_BY_NAME,
-                        EscapeSqlValue( Device.Name ), Device.SiteID, Device.Credentials == null ? 0 : Device.Credentials.CredentialID ) )
+                        Device.Name, Device.SiteID, Device.Credentials == null ? 0 : Device.Credentials.CredentialID ) )
                         AddDevResult = Database.ExecuteNonQuery( cmd, trans );
                     
                     if( AddDevResult <= 0 ) {
@@ -238,7 +230,7 @@ namespace GarraNor.Data
                     
                     // Obtain the new DeviceID for the device that was added.
                     // Probably the worst way to get the new inserted id ever.
-                    using( DbCommand cmd = Database.GetSqlStringCommand( SQL_SELECT_DEVICEID_BY_NAME, EscapeSqlValue( Device.Name ) ) ) {
+                    using( DbCommand cmd = Database.GetSqlStringCommand( SQL_SELECT_DEVICEID_BY_NAME, Device.Name ) ) {
                         cmd.Transaction = trans;
                         DeviceID = Database.ExecuteScalar<long>( cmd, 0 );
                     }
@@ -247,7 +239,7 @@ namespace GarraNor.Data
                     // and perform the ExecuteNonQuery function.
                     foreach( string IP in Device.IPAddress ) {
                         using( DbCommand cmd = Database.GetSqlStringCommand( SQL_INSERT_IP_BY_DEVICEID,
-                            DeviceID, EscapeSqlValue( IP ) ) )
+                            DeviceID, IP ) )
                             AddIpResult += Database.ExecuteNonQuery( cmd, trans );
                     }
                     
@@ -260,14 +252,14 @@ namespace GarraNor.Data
                 }
             } else {
                 using( DbCommand cmd = Database.GetSqlStringCommand( SQL_INSERT_DEVICE_BY_NAME,
-                    EscapeSqlValue( Device.Name ), Device.SiteID, Device.Credentials == null ? 0 : Device.Credentials.CredentialID ) )
+                    Device.Name, Device.SiteID, Device.Credentials == null ? 0 : Device.Credentials.CredentialID ) )
                     AddDevResult = Database.ExecuteNonQuery( cmd );
                 if( AddDevResult <= 0 )
                     throw new GarraNorDatabaseException( "Could not insert new device name into device table." );
                 DeviceID = GetDeviceIdByName( Device.Name );
                 foreach( string IP in Device.IPAddress ) {
                     using( DbCommand cmd = Database.GetSqlStringCommand( SQL_INSERT_IP_BY_DEVICEID,
-                        DeviceID, EscapeSqlValue( IP ) ) )
+                        DeviceID, IP ) )
                         AddIpResult += Database.ExecuteNonQuery( cmd );
                 }
                 if( AddIpResult != Device.IPAddress.Length ) {
@@ -296,14 +288,17 @@ namespace GarraNor.Data
             SortedList<long, object>[] topush = GenerateUpdateList( Collectable, FieldIDList );
 
             // Map out the all of the fieldId's that will be replaced to build the where clause for the
-            // updating code.
+            // updating code: a placeholder for each of them, bound after the DeviceID.
+            List<object> whereArgs = new List<object>() { DeviceID };
             string whereclause = string.Empty;
-            foreach( long id in FieldIDList.Values )
-                whereclause += id + ",";
+            foreach( long id in FieldIDList.Values ) {
+                whereclause += "{" + whereArgs.Count + "},";
+                whereArgs.Add( id );
+            }
             whereclause = whereclause.TrimEnd( ",".ToCharArray() );
             
             using( DbCommand cmd = Database.GetSqlStringCommand(
-                SQL_CLEAR_FIELDVALUES_FOR_DEVICEID_AND_FIELDID, DeviceID, whereclause ) )
+                SQL_CLEAR_FIELDVALUES_FOR_DEVICEID_AND_FIELDID.Replace( "{1}", whereclause ), whereArgs.ToArray() ) )
                 Database.ExecuteNonQuery( cmd );
 
             if( Database.SupportsTransactions() ) {
@@ -317,12 +312,13 @@ namespace GarraNor.Data
                                 // Value for field FieldID.
                                 string FieldValue = val.Value.ToString();
                                 using( DbCommand cmd = Database.GetSqlStringCommand( SQL_INSERT_FIELDVALUE_ROW,
-                                    mGuid.ToString(), FieldID, DeviceID, EscapeSqlValue( FieldValue ) ) )
+                                    mGuid.ToString(), FieldID, DeviceID, FieldValue ) )
                                     Database.ExecuteNonQuery( cmd, trans );
                             }
                             trans.Commit();
                         } catch( Exception ) {
                             trans.Rollback();
+                            throw;
                         }
                     }
                 }
@@ -335,13 +331,14 @@ namespace GarraNor.Data
                             string FieldValue = val.Value.ToString();
 
                             using( DbCommand cmd = Database.GetSqlStringCommand( SQL_INSERT_FIELDVALUE_ROW,
-                                mGuid.ToString(), FieldID, DeviceID, EscapeSqlValue( FieldValue ) ) )
+                                mGuid.ToString(), FieldID, DeviceID, FieldValue ) )
                                 Database.ExecuteNonQuery( cmd );
                         }
                     } catch( Exception ) {
                         using( DbCommand cmd = Database.GetSqlStringCommand( SQL_CLEAR_FIELDVALUES_FOR_MANAGEDDEVICE_AND_DEVICEID,
                             mGuid.ToString(), DeviceID ) )
                             Database.ExecuteNonQuery( cmd );
+                        throw;
                     }
                 }
             }
