@@ -4,9 +4,9 @@
 SQL Server cannot be had where GarraNor is built and tested off Windows. This small server listens on a
 loopback port and speaks TDS 7.4 to Mono's own System.Data.SqlClient as SQL Server does: PRELOGIN (no
 encryption), LOGIN7 (any login is accepted), SQL batches, commands with parameters (sp_executesql) and
-the transaction manager requests that BeginTransaction, Commit and Rollback send. Every statement is handed to SQLite; the database is made from
-the product's T-SQL schema, with IDENTITY columns and GETDATE() mapped. Point the connection string
-KnowITSQL at it, e.g. Server=127.0.0.1,14330;Database=GarraNor;User ID=garranor;Password=garranor
+the transaction manager requests that BeginTransaction, Commit and Rollback send. Every statement is
+handed to SQLite; the database is made from the product's T-SQL schema, with IDENTITY columns and
+GETDATE() mapped. Point the connection string KnowITSQL at it, e.g. Server=127.0.0.1,14330;Database=GarraNor;User ID=garranor;Password=garranor
 
     python3 stubs/SqlServer/tds_server.py --database /tmp/garranor.db --load stubs/SqlServer/sample-data.sql
 """
