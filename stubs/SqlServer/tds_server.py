@@ -20,7 +20,7 @@ import struct
 import sys
 
 SCHEMA = os.path.join(os.path.dirname(os.path.abspath(__file__)),
-                      "..", "..", "001_Garranor", "src", "sql", "schemas", "GarraNor", "GarraNor.sql")
+                      "..", "..", "GarraNor.Data", "sql", "GarraNor.sql")
 PACKET_SIZE = 4096
 COLLATION = bytes([0x09, 0x04, 0xD0, 0x00, 0x34])  # Latin1_General_CI_AS
 
