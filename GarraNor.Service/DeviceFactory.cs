@@ -121,7 +121,7 @@ namespace GarraNor.Service
             // Iterate over each row of field data.
             List<string> values = new List<string>();
 
-            foreach (object[] row in (object[][])CollectedData.FieldData)
+            foreach (object[] row in CollectedData.FieldData)
             {
                 // Run the row of data through a function that will split IP
                 // addresses on , and ;
@@ -197,8 +197,7 @@ namespace GarraNor.Service
             for (int n = 0; n < 2; n++)
             {
                 byte[] buffer = Encoding.ASCII.GetBytes(data);
-                int timeout = Timeout;
-                PingReply reply = p.Send(IPAddress, timeout, buffer, opts);
+                PingReply reply = p.Send(IPAddress, Timeout, buffer, opts);
                 if (reply.Status == IPStatus.Success)
                 {
                     return true;

@@ -524,12 +524,10 @@ namespace GarraNor.Service
 
             ScanRange range = (ScanRange)Range;
             // Get the start ip range.
-            string[] split = new string[4];
-            split = range.StartIP.Split(".".ToCharArray(), 4);
+            string[] split = range.StartIP.Split(".".ToCharArray(), 4);
 
             // Get the ending ip range
-            string[] endSplit = new string[4];
-            endSplit = range.EndIP.Split(".".ToCharArray(), 4);
+            string[] endSplit = range.EndIP.Split(".".ToCharArray(), 4);
 
             int[] end = new int[4];
             int[] start = new int[4];
