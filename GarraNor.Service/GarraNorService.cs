@@ -179,7 +179,7 @@ namespace GarraNor.Service
                 }
                 catch
                 {
-                    return (12 * 60 * 60 * 1000);
+                    return (12 * 60 * MINUTES_TO_MILLISECONDS);
                 }
             }
         }
@@ -195,7 +195,7 @@ namespace GarraNor.Service
                 }
                 catch
                 {
-                    return (12 * 60 * 60 * 1000);
+                    return (12 * 60 * MINUTES_TO_MILLISECONDS);
                 }
             }
         }
