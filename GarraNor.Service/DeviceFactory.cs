@@ -94,9 +94,9 @@ namespace GarraNor.Service
             ManagementObjectCollection collection = searcher.Get();
 
             // For each item in the name data, get the computer name.
-            foreach (ManagementObject var in collection)
+            foreach (ManagementObject item in collection)
             {
-                name = var["Name"].ToString();
+                name = item["Name"].ToString();
             }
 
             // Now FInd out what the IP addresses of this device are, because we only contacted
